@@ -1,0 +1,11 @@
+namespace DorteRia.Core.Services;
+
+/// <summary>
+/// IsRegistered reports the current state, so callers can check it before Register or Unregister.
+/// </summary>
+public interface IStartupService
+{
+    bool IsRegistered();
+    void Register();
+    void Unregister();
+}
