@@ -61,7 +61,7 @@ public class App : Application
                     ShowSetupWizard();
                     CrashLog.Write("framework init: wizard shown");
                 }
-                else if (_services.GetRequiredService<ILicenseService>().Status == LicenseStatus.Expired)
+                else if (_services.GetRequiredService<ILicenseService>().Status == LicenseStatus.TrialExpired)
                 {
                     // Onboarding done but the trial has run out: open settings
                     // so the user can enter a paid key.

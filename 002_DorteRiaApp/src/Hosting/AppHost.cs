@@ -148,10 +148,10 @@ public sealed class BreakEngineHostedService : BackgroundService
             {
                 try
                 {
-                    // A break already in SessionLocked still ticks after expiry, so it runs to its
+                    // A break already in LockedBreak still ticks after expiry, so it runs to its
                     // end. Otherwise Tick and Refresh are both skipped.
-                    if (_license.Status == DorteRia.Core.Services.LicenseStatus.Expired
-                        && _engine.State.FocusState != FocusState.SessionLocked)
+                    if (_license.Status == DorteRia.Core.Services.LicenseStatus.TrialExpired
+                        && _engine.State.FocusState != FocusState.LockedBreak)
                     {
                         // Trial over: no protection, but NEVER loudly.
                         if (ticks % 60 == 0) CrashLog.Write("engine: paused (trial expired, unlicensed)");

@@ -57,7 +57,7 @@ public sealed class UiBreakCoordinator
                 _overlay.Show(engine.State, engine.Settings);
             }
             else if (ev is EngineEvent.BreakCompleted
-                or EngineEvent.BreakCancelled)
+                or EngineEvent.EmergencyUnlocked)
             {
                 // A cancelled break is accounted on the dashboard too.
                 _overlay.Hide();
@@ -84,8 +84,8 @@ public sealed class UiBreakCoordinator
             _overlay.UpdateWarning(state, settings, hold);
             // A locked break must never lack its overlay. If it's missing
             // while one is due, put it back.
-            if (state.FocusState == FocusState.SessionLocked
-                && settings.EnforcementMode != EnforcementMode.Minimal
+            if (state.FocusState == FocusState.LockedBreak
+                && settings.EnforcementMode != EnforcementMode.Notification
                 && !_overlay.IsActive)
             {
                 CrashLog.Write("overlay: locked break with no overlay — restoring it");

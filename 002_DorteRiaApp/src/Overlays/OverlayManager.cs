@@ -12,7 +12,7 @@ namespace DorteRia.App.Overlays;
 
 /// <summary>
 /// Presents the focus state: a fullscreen break overlay spanning every monitor,
-/// or a small countdown notification window for Gentle Reminder mode.
+/// or a small countdown notification window for Notification mode.
 /// The focus coordinator owns the lifecycle (Show on work end, Hide on break end).
 /// </summary>
 public sealed class OverlayManager : IOverlayController
@@ -54,7 +54,7 @@ public sealed class OverlayManager : IOverlayController
         CloseWarning();
         _viewModel.Begin(state, settings);
 
-        if (settings.EnforcementMode == EnforcementMode.GentleReminder)
+        if (settings.EnforcementMode == EnforcementMode.Notification)
         {
             _toastModel.Title = "Time for a break";
             _toastModel.Message =
@@ -80,7 +80,7 @@ public sealed class OverlayManager : IOverlayController
         BuildWindows();
 
         // Strict mode also blocks the keyboard until the break ends.
-        if (settings.EnforcementMode == EnforcementMode.StrictPause &&
+        if (settings.EnforcementMode == EnforcementMode.NoWayOut &&
             state.BreakEndsAt is { } breakEnd)
         {
             _keyBlocker.Start(breakEnd);
@@ -114,7 +114,7 @@ public sealed class OverlayManager : IOverlayController
     /// </summary>
     public void UpdateWarning(RuntimeState state, BurnoutSettings settings, string? hold = null)
     {
-        if (state.FocusState != FocusState.WorkRunning || hold is not null)
+        if (state.FocusState != FocusState.PreBreakWarning || hold is not null)
         {
             CloseWarning();
             // Re-arms the warning so the next work session shows it again even if this one was
@@ -137,10 +137,10 @@ public sealed class OverlayManager : IOverlayController
 
     private static string WarningMessage(EnforcementMode mode) => mode switch
     {
-        // Reminder mode genuinely lets the user keep working past the break —
+        // Notification mode genuinely lets the user keep working past the break —
         // the toast says so plainly rather than implying a lock is coming.
-        EnforcementMode.GentleReminder => "of work left before your break. Nothing will block your screen — it's on you to stop.",
-        EnforcementMode.StrictPause => "of work left before your break. Your screen then locks and cannot be unlocked early — wrap up now.",
+        EnforcementMode.Notification => "of work left before your break. Nothing will block your screen — it's on you to stop.",
+        EnforcementMode.NoWayOut => "of work left before your break. Your screen then locks and cannot be unlocked early — wrap up now.",
         _ => "of work left before your break. Your screen then locks — find a good place to stop.",
     };
 

@@ -67,24 +67,24 @@ public partial class DashboardViewModel : ViewModelBase
     public void UpdateLive(RuntimeState state, Core.Models.BurnoutSettings settings, string? hold = null)
     {
         Mode = Display.Mode(settings.EnforcementMode);
-        // A hold only counts while Working, Paused or PendingBreak. In any other state the hold
+        // A hold only counts while Working, Idle or PreBreakWarning. In any other state the hold
         // name is ignored and no hold text is shown.
         bool held = hold is not null
-                    && state.FocusState is FocusState.Working or FocusState.Paused
-                    or FocusState.PendingBreak;
+                    && state.FocusState is FocusState.Working or FocusState.Idle
+                    or FocusState.PreBreakWarning;
         State = Display.State(state.FocusState);
         IsHeld = held;
         HoldText = held ? $"Break on hold while {hold} is running" : string.Empty;
         StatusColor = state.FocusState switch
         {
             FocusState.Working => "#34D399",
-            FocusState.Paused => held ? "#34D399" : "#F6C453",
-            FocusState.PendingBreak => "#F87171",
-            FocusState.OnBreak => "#F87171",
+            FocusState.Idle => held ? "#34D399" : "#F6C453",
+            FocusState.PreBreakWarning => "#F87171",
+            FocusState.LockedBreak => "#F87171",
             _ => "#6B7280"
         };
-        IsOnBreak = state.FocusState == FocusState.OnBreak;
-        CanSuspend = settings.EnforcementMode == EnforcementMode.Free
+        IsOnBreak = state.FocusState == FocusState.LockedBreak;
+        CanSuspend = settings.EnforcementMode == EnforcementMode.Notification
                      && state.FocusState != FocusState.Suspended;
 
         TimeSpan until = FocusStateMachine.TimeUntilBreak(state, settings);
@@ -115,7 +115,7 @@ public partial class DashboardViewModel : ViewModelBase
     private void RefreshLicense()
     {
         LicenseStatus status = _license.Status;
-        // Every status other than Licensed shows the banner. Only Trial and Expired set its text
+        // Every status other than Licensed shows the banner. Only Trial and TrialExpired set its text
         // here.
         LicenseBannerVisible = status != LicenseStatus.Licensed;
         switch (status)
@@ -128,7 +128,7 @@ public partial class DashboardViewModel : ViewModelBase
                 LicenseBannerDetail = "One lifetime license covers 2 machines.";
                 LicenseBannerColor = "#2DD4BF";
                 break;
-            case LicenseStatus.Expired:
+            case LicenseStatus.TrialExpired:
                 LicenseBannerTitle = "Trial expired";
                 LicenseBannerDetail = "Enforcement is paused until you activate a license.";
                 LicenseBannerColor = "#F6C453";
@@ -177,7 +177,7 @@ public partial class DashboardViewModel : ViewModelBase
     private void Suspend()
     {
         // Checked again because the command can be invoked without the view honouring CanSuspend.
-        // Only Free mode allows suspending, and never while already Suspended.
+        // Only Notification mode allows suspending, and never while already Suspended.
         if (CanSuspend)
             _engine.Suspend();
     }

@@ -26,7 +26,7 @@ public partial class OverlayViewModel : ViewModelBase
     private bool _unlockEligible;
     private RuntimeState _state = new();
     private BurnoutSettings _settings = new();
-    private QuotePool _quotes = QuotePool.Build(BreakQuotes.All, Array.Empty<string>(), QuoteSource.BuiltInOnly);
+    private QuotePool _quotes = QuotePool.Build(BreakQuotes.All, Array.Empty<string>(), QuoteSource.BuiltIn);
 
     [ObservableProperty]
     private string _countdown = "00:00";
@@ -91,11 +91,11 @@ public partial class OverlayViewModel : ViewModelBase
         Password = string.Empty;
         ModeName = Display.Mode(settings.EnforcementMode);
         Reason = $"You worked for {settings.WorkSessionLimitMinutes} minutes.";
-        // Only TimedSoftReset offers an emergency unlock; every other mode keeps the button hidden
+        // Only PasswordLocked offers an emergency unlock; every other mode keeps the button hidden
         // for the whole break.
-        _unlockEligible = settings.EnforcementMode == EnforcementMode.TimedSoftReset;
+        _unlockEligible = settings.EnforcementMode == EnforcementMode.PasswordLocked;
         ShowUnlockButton = false;
-        ShowNoWayOutNote = settings.EnforcementMode == EnforcementMode.ForceBreak;
+        ShowNoWayOutNote = settings.EnforcementMode == EnforcementMode.NoWayOut;
 
         try
         {
@@ -107,7 +107,7 @@ public partial class OverlayViewModel : ViewModelBase
             CrashLog.Write("overlay.quotes", ex);
             // If custom quotes fail to load, the overlay still shows built-in quotes rather than
             // failing.
-            _quotes = QuotePool.Build(BreakQuotes.All, Array.Empty<string>(), QuoteSource.BuiltInOnly);
+            _quotes = QuotePool.Build(BreakQuotes.All, Array.Empty<string>(), QuoteSource.BuiltIn);
         }
         // The random start is picked once per break, so each Update rotates quotes from the same
         // point instead of jumping.
@@ -125,7 +125,7 @@ public partial class OverlayViewModel : ViewModelBase
         // Preview never reveals the unlock button, whatever the mode.
         _unlockEligible = false;
         ShowUnlockButton = false;
-        ShowNoWayOutNote = settings.EnforcementMode == EnforcementMode.ForceBreak;
+        ShowNoWayOutNote = settings.EnforcementMode == EnforcementMode.NoWayOut;
         ModeName = Display.Mode(settings.EnforcementMode);
         Reason = $"You worked for {settings.WorkSessionLimitMinutes} minutes.";
         // Preview shows the full break length as a fixed countdown, since no break is running.

@@ -70,7 +70,7 @@ public partial class SettingsViewModel : ViewModelBase
     public string EnforcementModeDescription => EnforcementMode switch
     {
         EnforcementMode.Notification => "A corner notification announces each break — nothing blocks your screen.",
-        EnforcementMode.Mandatory => "Full-screen break overlay. The password ends a break early and guards these settings.",
+        EnforcementMode.PasswordLocked => "Full-screen break overlay. The password ends a break early and guards these settings.",
         _ => "Full-screen break overlay with no way out — only the timer ends a break. The password still guards these settings.",
     };
 
@@ -78,7 +78,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// The last persisted mode, not the one being edited. Password gating goes by this, so picking
     /// another mode in the form does not change which checks apply until a save succeeds.
     /// </summary>
-    private EnforcementMode _savedMode = EnforcementMode.Mandatory;
+    private EnforcementMode _savedMode = EnforcementMode.PasswordLocked;
 
     /// <summary>Changing the mode only changes which password fields are in play.</summary>
     partial void OnEnforcementModeChanged(EnforcementMode value)
@@ -95,7 +95,7 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private int _warningBeforeBreakMinutes = 5;
     [ObservableProperty] private int _idleThresholdSeconds = 120;
 
-    [ObservableProperty] private EnforcementMode _enforcementMode = EnforcementMode.Mandatory;
+    [ObservableProperty] private EnforcementMode _enforcementMode = EnforcementMode.PasswordLocked;
 
     // ── password ──────────────────────────────────────────────────────────
     [ObservableProperty] private string _currentPassword = string.Empty;
@@ -208,7 +208,7 @@ public partial class SettingsViewModel : ViewModelBase
                 ? $"Version {_updates.LatestVersion} is available."
                 : "You're up to date.",
             UpdateStatus.NetworkError => "Couldn't reach vendor.example.",
-            UpdateStatus.Error => "Couldn't check for updates right now.",
+            UpdateStatus.ServerError => "Couldn't check for updates right now.",
             _ => string.Empty,
         };
     }
@@ -262,7 +262,7 @@ public partial class SettingsViewModel : ViewModelBase
         // corrected, and a server-supplied Error wins over the built-in text.
         switch (result.Outcome)
         {
-            case ActivationOutcome.Activated:
+            case ActivationOutcome.Success:
                 LicenseMessage = "License activated on this machine — enjoy your breaks.";
                 LicenseKeyInput = string.Empty;
                 RefreshLicenseState();
@@ -270,7 +270,7 @@ public partial class SettingsViewModel : ViewModelBase
             case ActivationOutcome.InvalidKey:
                 LicenseMessage = "That email + key combination isn't valid. The key starts with SB2- and belongs to the email you bought with.";
                 break;
-            case ActivationOutcome.DeviceLimitReached:
+            case ActivationOutcome.LimitReached:
                 LicenseMessage = result.Error
                     ?? "This key is already active on 2 machines. Contact hello@vendor.example to move it.";
                 break;

@@ -62,9 +62,9 @@ public partial class SetupWizardViewModel : ViewModelBase
         _engine = engine;
 
         // Field initializers run before the constructor body, so ModeOptions is already filled
-        // here. First throws if no Overlay entry exists; Overlay is the option carrying the
+        // here. First throws if no PasswordLocked entry exists; PasswordLocked is the option carrying the
         // Recommended badge.
-        SelectedMode = ModeOptions.First(m => m.Mode == EnforcementMode.Overlay);
+        SelectedMode = ModeOptions.First(m => m.Mode == EnforcementMode.PasswordLocked);
     }
 
     /// <summary>Protection-mode options for the wizard's choice step.</summary>
@@ -79,7 +79,7 @@ public partial class SetupWizardViewModel : ViewModelBase
         },
         new()
         {
-            Mode = EnforcementMode.Overlay,
+            Mode = EnforcementMode.PasswordLocked,
             Title = "Password-locked",
             Badge = "Recommended",
             Description = "A full-screen overlay enforces the break. Ending it early — "
@@ -87,7 +87,7 @@ public partial class SetupWizardViewModel : ViewModelBase
         },
         new()
         {
-            Mode = EnforcementMode.Lock,
+            Mode = EnforcementMode.NoWayOut,
             Title = "No way out",
             Badge = "Hardcore",
             Description = "A full-screen overlay enforces the break and nothing ends "
@@ -141,7 +141,7 @@ public partial class SetupWizardViewModel : ViewModelBase
     public bool NeedsGuardian => SelectedMode?.NeedsGuardian ?? false;
 
     /// <summary>True for the harshest mode — the wizard warns before confirming.</summary>
-    public bool NoWayOutSelected => SelectedMode?.Mode == EnforcementMode.Lock;
+    public bool NoWayOutSelected => SelectedMode?.Mode == EnforcementMode.NoWayOut;
 
     // ---- Ready-step summary ----------------------------------------------
 
@@ -152,8 +152,8 @@ public partial class SetupWizardViewModel : ViewModelBase
     public string SummaryUnlock => SelectedMode?.Mode switch
     {
         EnforcementMode.Notification => "Breaks arrive as notifications — whether you stop is up to you.",
-        EnforcementMode.Overlay => "Breaks unlock early only with your password.",
-        EnforcementMode.Lock => "Breaks can never be ended early — choose your rhythm wisely.",
+        EnforcementMode.PasswordLocked => "Breaks unlock early only with your password.",
+        EnforcementMode.NoWayOut => "Breaks can never be ended early — choose your rhythm wisely.",
         _ => string.Empty,
     };
 
@@ -287,6 +287,6 @@ public partial class SetupWizardViewModel : ViewModelBase
     {
         WorkSessionLimitMinutes = WorkSessionLimitMinutes,
         BreakDurationMinutes = BreakDurationMinutes,
-        EnforcementMode = SelectedMode?.Mode ?? EnforcementMode.Overlay,
+        EnforcementMode = SelectedMode?.Mode ?? EnforcementMode.PasswordLocked,
     };
 }

@@ -164,7 +164,7 @@ public partial class TimelineViewModel : ViewModelBase
         }
 
         // Emergency unlocks stay as a thin red tick on top — they're rare and worth a glance.
-        foreach (var unlock in events.Where(e => e.Kind == TimelineEventKind.EmergencyBreakEnded))
+        foreach (var unlock in events.Where(e => e.Kind == TimelineEventKind.EmergencyUnlocked))
         {
             Bars.Add(new TimelineBar
             {
@@ -217,7 +217,7 @@ public partial class TimelineViewModel : ViewModelBase
         {
             TimelineRow? row = item.Kind switch
             {
-                TimelineEventKind.EmergencyBreakEnded => new TimelineRow
+                TimelineEventKind.EmergencyUnlocked => new TimelineRow
                 {
                     TimeText = Clock(item.At), Title = "Emergency unlock — break ended early", Dot = AlertBrush,
                 },
@@ -225,7 +225,7 @@ public partial class TimelineViewModel : ViewModelBase
                 {
                     TimeText = Clock(item.At), Title = "Mode changed to " + Display.Mode(EnforcementModes.Parse(item.Detail)), Dot = InfoBrush,
                 },
-                TimelineEventKind.Paused => new TimelineRow { TimeText = Clock(item.At), Title = "Enforcement paused", Dot = InfoBrush },
+                TimelineEventKind.Suspended => new TimelineRow { TimeText = Clock(item.At), Title = "Enforcement paused", Dot = InfoBrush },
                 TimelineEventKind.Resumed => new TimelineRow { TimeText = Clock(item.At), Title = "Enforcement resumed", Dot = InfoBrush },
                 _ => null,
             };

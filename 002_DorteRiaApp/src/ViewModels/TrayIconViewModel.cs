@@ -27,18 +27,18 @@ public partial class TrayIconViewModel : ViewModelBase
     {
         ModeLabel = "Mode: " + Display.Mode(settings.EnforcementMode);
         // Quit is offered in every state except an active break.
-        CanQuit = state.FocusState is not FocusState.OnBreak;
+        CanQuit = state.FocusState is not FocusState.LockedBreak;
 
-        // OnBreak is checked first, so a hold never replaces the break label.
-        if (state.FocusState == FocusState.OnBreak)
+        // LockedBreak is checked first, so a hold never replaces the break label.
+        if (state.FocusState == FocusState.LockedBreak)
         {
             TimeUntilBreakLabel = "On break";
         }
-        else if (hold is not null && state.FocusState is FocusState.Working or FocusState.Warning or FocusState.UrgentWarning)
+        else if (hold is not null && state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning)
         {
             TimeUntilBreakLabel = "Break on hold — " + hold + " is running";
         }
-        else if (state.FocusState is FocusState.Working or FocusState.Warning or FocusState.UrgentWarning)
+        else if (state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning)
         {
             var until = FocusStateMachine.TimeUntilBreak(state, settings);
             TimeUntilBreakLabel = "Break in " + Display.Duration(until);

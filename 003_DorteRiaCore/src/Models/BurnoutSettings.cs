@@ -11,7 +11,7 @@ public sealed class BurnoutSettings
     public int BreakDurationMinutes { get; set; } = 10;
     public int WarningBeforeBreakMinutes { get; set; } = 5;
     public int IdleThresholdSeconds { get; set; } = 120;
-    public EnforcementMode EnforcementMode { get; set; } = EnforcementMode.Pause;
+    public EnforcementMode EnforcementMode { get; set; } = EnforcementMode.PasswordLocked;
 
     public BurnoutSettings Clone() => (BurnoutSettings)MemberwiseClone();
 }

@@ -84,7 +84,7 @@ public sealed class BreakEngine
             RuntimeState fresh() => new()
             {
                 // A fresh install stays not set up until setup is complete.
-                FocusState = _settingsStore.IsSetupComplete() ? FocusState.Idle : FocusState.NotSetUp,
+                FocusState = _settingsStore.IsSetupComplete() ? FocusState.Idle : FocusState.SetupRequired,
                 EnforcementMode = Settings.EnforcementMode,
                 LastHeartbeatAt = _clock.Now,
                 UpdatedAt = _clock.Now,
@@ -104,7 +104,7 @@ public sealed class BreakEngine
             LastInputSource = _activity.DescribeLastInput();
             // The hold source is only asked while working or idle; in every other state the
             // machine gets null.
-            CurrentHold = State.FocusState is FocusState.Detecting or FocusState.Active or FocusState.Idle ? SafeHold() : null;
+            CurrentHold = State.FocusState is FocusState.Working or FocusState.PreBreakWarning or FocusState.Idle ? SafeHold() : null;
             // LastIdle also backdates the WentIdle timeline row in RecordTimeline, so it must be
             // set before Apply.
             Apply(_machine.Advance(State, Settings, new EngineInputs(_clock.Now, LastIdle, LastLocked, CurrentHold)));
@@ -155,8 +155,8 @@ public sealed class BreakEngine
     {
         lock (_gate)
         {
-            // Any mode other than Deny returns silently and leaves state unchanged.
-            if (Settings.EnforcementMode != EnforcementMode.Deny)
+            // Any mode other than PasswordLocked returns silently and leaves state unchanged.
+            if (Settings.EnforcementMode != EnforcementMode.PasswordLocked)
                 return; // also enforced in the UI; here for direct callers
 
             Apply(_machine.EmergencyUnlock(State, _clock.Now));
@@ -171,8 +171,8 @@ public sealed class BreakEngine
             Settings = _settingsStore.Load();
 
             // A mode change before setup is not drawn, matching RecordTimeline, which records
-            // nothing in NotSetUp.
-            if (Settings.EnforcementMode != oldMode && State.FocusState != FocusState.NotSetUp)
+            // nothing in SetupRequired.
+            if (Settings.EnforcementMode != oldMode && State.FocusState != FocusState.SetupRequired)
             {
                 Record(TimelineEventKind.ModeChanged, _clock.Now, Settings.EnforcementMode.ToString());
             }
@@ -276,33 +276,33 @@ public sealed class BreakEngine
     {
         FocusState was = previous.FocusState;
         FocusState now = State.FocusState;
-        if (now == FocusState.NotSetUp)
+        if (now == FocusState.SetupRequired)
             return; // nothing meaningful to draw before setup is done
 
         DateTimeOffset at = _clock.Now;
         // Example: heartbeat 10:00:00, tick 10:01:30 gives 90 s, which is at least 60 s, so a gap.
-        // Leaving NotSetUp never counts as a gap.
-        bool gap = was != FocusState.NotSetUp && previous.LastHeartbeatAt is { } hb && at - hb >= TrackingGapThreshold;
+        // Leaving SetupRequired never counts as a gap.
+        bool gap = was != FocusState.SetupRequired && previous.LastHeartbeatAt is { } hb && at - hb >= TrackingGapThreshold;
         if (gap)
         {
             // The heartbeat stopped for a while: mark where tracking stopped and where it resumed.
-            Record(TimelineEventKind.TrackingGap, previous.LastHeartbeatAt!.Value);
+            Record(TimelineEventKind.TrackingLost, previous.LastHeartbeatAt!.Value);
             Record(TimelineEventKind.TrackingResumed, at);
         }
 
-        // Consumed only after the NotSetUp return, so a restart before setup keeps the reopen
+        // Consumed only after the SetupRequired return, so a restart before setup keeps the reopen
         // pending until the first tick after setup.
         bool reopened = _timelineReopenPending;
         _timelineReopenPending = false;
 
         if (now != was)
         {
-            bool wasWorking = was is FocusState.Detecting or FocusState.Active;
+            bool wasWorking = was is FocusState.Working or FocusState.PreBreakWarning;
 
             switch (now)
             {
-                case FocusState.Detecting:
-                case FocusState.Active:
+                case FocusState.Working:
+                case FocusState.PreBreakWarning:
                     if (!wasWorking)
                         Record(TimelineEventKind.WorkStarted, at);
                     break;
@@ -314,20 +314,20 @@ public sealed class BreakEngine
                     else if (was == FocusState.Suspended)
                         Record(TimelineEventKind.Resumed, at);
                     break;
-                case FocusState.BreakActive:
+                case FocusState.LockedBreak:
                     Record(TimelineEventKind.BreakStarted, at, Settings.EnforcementMode.ToString());
                     break;
-                case FocusState.BreakComplete: Record(TimelineEventKind.BreakCompleted, at); break;
+                case FocusState.BreakCompleted: Record(TimelineEventKind.BreakCompleted, at); break;
                 case FocusState.EmergencyUnlocked: Record(TimelineEventKind.EmergencyUnlocked, at); break;
                 case FocusState.Suspended: Record(TimelineEventKind.Suspended, at); break;
             }
         }
-        else if ((gap || reopened) && now is FocusState.Detecting or FocusState.Active)
+        else if ((gap || reopened) && now is FocusState.Working or FocusState.PreBreakWarning)
         {
             // A long gap during active work, or a pending restart-reopen: no transition happened but a row should start.
             Record(TimelineEventKind.WorkStarted, at);
         }
-        else if ((gap || reopened) && now == FocusState.BreakActive)
+        else if ((gap || reopened) && now == FocusState.LockedBreak)
         {
             Record(TimelineEventKind.BreakStarted, at, Settings.EnforcementMode.ToString());
         }

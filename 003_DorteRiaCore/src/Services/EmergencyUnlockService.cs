@@ -19,15 +19,15 @@ public sealed class EmergencyUnlockService : IEmergencyUnlockService
 
     public EmergencyUnlockResult TryUnlock(RuntimeState state, BurnoutSettings settings, string? password, string? passwordHash, DateTimeOffset now)
     {
-        // NoWay is checked before the generic mode test so it gets its own message.
-        if (settings.EnforcementMode == EnforcementMode.NoWay)
+        // NoWayOut is checked before the generic mode test so it gets its own message.
+        if (settings.EnforcementMode == EnforcementMode.NoWayOut)
             return Fail("No-way-out breaks cannot be unlocked. The break ends when the timer runs out.");
 
-        if (settings.EnforcementMode != EnforcementMode.Deny)
+        if (settings.EnforcementMode != EnforcementMode.PasswordLocked)
             return Fail("There is nothing to unlock in this mode.");
 
         // Checked before the password so a wrong-password reply only ever comes for a real break.
-        if (state.FocusState != FocusState.BreakActive)
+        if (state.FocusState != FocusState.LockedBreak)
             return Fail("There is no active break to unlock.");
 
         if (!PasswordValid(password, passwordHash))

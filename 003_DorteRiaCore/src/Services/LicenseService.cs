@@ -54,7 +54,7 @@ public sealed class LicenseService : ILicenseService
     /// </summary>
     public LicenseStatus Status =>
         _license is { } license
-        && LicenseValidator.IsActivationValid(license.Email, _machine.MachineId, license.Activation)
+        && LicenseValidator.IsActivationValid(license.LicensedEmail ?? string.Empty, _machine.MachineId, license.LastValidationToken)
             ? LicenseStatus.Licensed
             : (TrialDaysLeft <= 0 ? LicenseStatus.TrialExpired : LicenseStatus.Trial);
 
@@ -62,7 +62,7 @@ public sealed class LicenseService : ILicenseService
     /// Normalized email for the tray's "Licensed to: &lt;email&gt;" info line. Returns null in any non-licensed state.
     /// </summary>
     public string? LicensedEmail =>
-        Status != LicenseStatus.Licensed ? null : LicenseValidator.NormalizeEmail(_license!.Email);
+        Status != LicenseStatus.Licensed ? null : LicenseValidator.NormalizeEmail(_license!.LicensedEmail);
 
     /// <summary>Trial days remaining, clamped to [0, 14], floored. Derived from the first-run anchor and the clock.</summary>
     public int TrialDaysLeft
@@ -80,7 +80,7 @@ public sealed class LicenseService : ILicenseService
     }
 
     /// <summary>
-    /// Activation decision point. Format-invalid pairs return InvalidKey without any network round trip. Otherwise the client is asked; only an Activated response whose token verifies for this machine is persisted (email, key, and token) and flips the status. Every other outcome leaves the cached license untouched. On success exactly one Changed is raised.
+    /// Activation decision point. Format-invalid pairs return InvalidKey without any network round trip. Otherwise the client is asked; only a Success response whose token verifies for this machine is persisted (email, key, and token) and flips the status. Every other outcome leaves the cached license untouched. On success exactly one Changed is raised.
     /// </summary>
     public async Task<ActivationResult> ActivateAsync(string email, string key, CancellationToken ct = default)
     {
@@ -96,19 +96,19 @@ public sealed class LicenseService : ILicenseService
         var trimmedKey = key.Trim();
         var result = await _activation.ActivateAsync(normalizedEmail, trimmedKey, _machine.MachineId, ct);
 
-        if (result.Outcome != ActivationOutcome.Activated)
+        if (result.Outcome != ActivationOutcome.Success)
         {
-            // Every outcome other than Activated is returned exactly as the client reported it.
+            // Every outcome other than Success is returned exactly as the client reported it.
             return result;
         }
 
-        // An Activated response whose token does not validate for this machine + email is a bad response, not an activation.
+        // A Success response whose token does not validate for this machine + email is a bad response, not an activation.
         if (!LicenseValidator.IsActivationValid(normalizedEmail, _machine.MachineId, result.Token))
         {
             return new ActivationResult(ActivationOutcome.ServerError, null, null);
         }
 
-        var license = new StoredLicense(normalizedEmail, trimmedKey, result.Token!.Trim());
+        var license = new StoredLicense(trimmedKey, normalizedEmail, _clock.Now, _clock.Now, result.Token!.Trim());
         // Persist before caching. If SetLicense throws, the cached license stays unchanged and
         // Changed is not raised.
         _store.SetLicense(license);

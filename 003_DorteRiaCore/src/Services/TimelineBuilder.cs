@@ -5,14 +5,6 @@ using DorteRia.Core.Models;
 
 namespace DorteRia.Core.Services;
 
-public enum TimelineSegmentKind
-{
-    Off,
-    Idle,
-    Work,
-    Break
-}
-
 public sealed record TimelineSegment(DateTimeOffset Start, DateTimeOffset End, TimelineSegmentKind Kind)
 {
     public TimeSpan Duration => End - Start;

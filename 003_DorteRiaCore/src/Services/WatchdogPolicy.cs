@@ -4,7 +4,7 @@ using DorteRia.Shared;
 namespace DorteRia.Core.Services;
 
 /// <summary>
-/// Decides whether the watchdog should relaunch a crashed app instance. The session must be actively in its break window (<see cref="FocusState.Idle"/> + a non-Off enforcement mode + a break end still in the future); anything else (a missing <see cref="RuntimeState"/> or break end) is "do not relaunch", so a clean exit never turns the watchdog into a nag.
+/// Decides whether the watchdog should relaunch a crashed app instance. The session must be actively in its break window (<see cref="FocusState.LockedBreak"/> + a non-Notification enforcement mode + a break end still in the future); anything else (a missing <see cref="RuntimeState"/> or break end) is "do not relaunch", so a clean exit never turns the watchdog into a nag.
 /// </summary>
 public static class WatchdogPolicy
 {
@@ -16,7 +16,7 @@ public static class WatchdogPolicy
         }
 
         // Focus, then work, are not the break window, so a crash there is not relaunched.
-        if (state.FocusState != FocusState.Idle || state.EnforcementMode == EnforcementMode.Off)
+        if (state.FocusState != FocusState.LockedBreak || state.EnforcementMode == EnforcementMode.Notification)
         {
             return false;
         }

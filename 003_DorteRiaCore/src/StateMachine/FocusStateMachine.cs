@@ -13,7 +13,7 @@ public sealed class FocusStateMachine
     /// Any heartbeat gap larger than this is treated as downtime or a
     /// suspend/resume: elapsed time does not count as work, pending
     /// unconfirmed credit is refunded, the gap's seconds are taken back off
-    /// the accumulated work and the state returns to Inactive.
+    /// the accumulated work and the state returns to Idle.
     /// </summary>
     public static readonly TimeSpan DowntimeGapThreshold = TimeSpan.FromSeconds(60);
 
@@ -33,7 +33,7 @@ public sealed class FocusStateMachine
 
     /// <summary>
     /// Defensive ceiling while held: AccumulatedActiveSeconds must never
-    /// reach the Breaking threshold during a hold, so a hold can never
+    /// reach the LockedBreak threshold during a hold, so a hold can never
     /// bleed into a break.
     /// </summary>
     public static int HoldCeilingSeconds(int limitSeconds) =>
@@ -77,10 +77,10 @@ public sealed class FocusStateMachine
             state.TodayBreakSeconds = 0;
         }
 
-        // Breaking and the other states skip this branch, so a long gap never cancels a break; the
+        // LockedBreak and the other states skip this branch, so a long gap never cancels a break; the
         // break still ends by BreakEndsAt below.
         if (elapsed > DowntimeGapThreshold
-            && state.FocusState is FocusState.Inactive or FocusState.Working or FocusState.WarningShown)
+            && state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning)
         {
             // Laptop slept / heavy load / long outage: the elapsed time is
             // not attributable to work. Refund any unconfirmed credit and
@@ -95,7 +95,7 @@ public sealed class FocusStateMachine
             {
                 state.WorkSessionStartedAt = null;
             }
-            state.FocusState = FocusState.Inactive;
+            state.FocusState = FocusState.Idle;
             state.LastHeartbeatAt = now;
             state.UpdatedAt = now;
             return new AdvanceResult(state, events);
@@ -103,7 +103,7 @@ public sealed class FocusStateMachine
 
         switch (state.FocusState)
         {
-            case FocusState.Inactive:
+            case FocusState.Idle:
             {
                 if (workingInput)
                 {
@@ -125,20 +125,20 @@ public sealed class FocusStateMachine
                 break;
             }
             case FocusState.Working:
-            case FocusState.WarningShown:
+            case FocusState.PreBreakWarning:
             {
                 // Work requires recent user input AND an unlocked session;
                 // otherwise unconfirmed credit is refunded and the stretch
-                // ends in Inactive.
+                // ends in Idle.
                 if (!workingInput)
                 {
-                    var refunded = RefundUnconfirmedCredit(state);
-                    state.AccumulatedActiveSeconds = Math.Max(0, state.AccumulatedActiveSeconds - refunded);
+                    // The refund already comes off the accumulated work, so it is not subtracted again.
+                    RefundUnconfirmedCredit(state);
                     if (state.AccumulatedActiveSeconds == 0)
                     {
                         state.WorkSessionStartedAt = null;
                     }
-                    state.FocusState = FocusState.Inactive;
+                    state.FocusState = FocusState.Idle;
                 }
                 else
                 {
@@ -166,10 +166,10 @@ public sealed class FocusStateMachine
                         // With a 3000 s limit and a 5 minute warning, the warning starts at 2700
                         // s.
                         var nextState = limitSeconds - state.AccumulatedActiveSeconds <= warningSeconds
-                            ? FocusState.WarningShown
+                            ? FocusState.PreBreakWarning
                             : FocusState.Working;
                         // The event fires only on entering the warning, not on every warning tick.
-                        if (nextState == FocusState.WarningShown && state.FocusState != FocusState.WarningShown)
+                        if (nextState == FocusState.PreBreakWarning && state.FocusState != FocusState.PreBreakWarning)
                         {
                             events.Add(EngineEvent.EnteredWarning);
                         }
@@ -178,7 +178,7 @@ public sealed class FocusStateMachine
                 }
                 break;
             }
-            case FocusState.Breaking:
+            case FocusState.LockedBreak:
             {
                 // Break time is credited per tick whatever the input, capped like work credit.
                 state.TodayBreakSeconds += workDelta;
@@ -190,7 +190,7 @@ public sealed class FocusStateMachine
                 break;
             }
             case FocusState.BreakCompleted:
-            case FocusState.BreakSkipped:
+            case FocusState.EmergencyUnlocked:
             {
                 // A finished or skipped break wipes the accumulated work and
                 // starts a fresh session as soon as the user is working.
@@ -198,14 +198,14 @@ public sealed class FocusStateMachine
                 if (workingInput)
                 {
                     state.WorkSessionStartedAt = now;
-                    // WarningShown here only when the warning is at least the limit, which
+                    // PreBreakWarning here only when the warning is at least the limit, which
                     // Validate rejects but Clamp alone permits.
-                    state.FocusState = limitSeconds <= warningSeconds ? FocusState.WarningShown : FocusState.Working;
+                    state.FocusState = limitSeconds <= warningSeconds ? FocusState.PreBreakWarning : FocusState.Working;
                     events.Add(EngineEvent.WorkStarted);
                 }
                 else
                 {
-                    state.FocusState = FocusState.Inactive;
+                    state.FocusState = FocusState.Idle;
                 }
                 break;
             }
@@ -223,9 +223,9 @@ public sealed class FocusStateMachine
     {
         var state = current.Clone();
         // Any other state is only restamped.
-        if (state.FocusState == FocusState.FirstRunRequired)
+        if (state.FocusState == FocusState.SetupRequired)
         {
-            state.FocusState = FocusState.Inactive;
+            state.FocusState = FocusState.Idle;
         }
         return Stamp(state, now);
     }
@@ -233,7 +233,7 @@ public sealed class FocusStateMachine
     public AdvanceResult Suspend(RuntimeState current, DateTimeOffset now)
     {
         var state = current.Clone();
-        // Allowed from any state, including Breaking; the break times are left as they are.
+        // Allowed from any state, including LockedBreak; the break times are left as they are.
         state.FocusState = FocusState.Suspended;
         return Stamp(state, now, EngineEvent.Suspended);
     }
@@ -245,7 +245,7 @@ public sealed class FocusStateMachine
         {
             // Restamping the heartbeat keeps the suspended time from counting as a downtime gap on
             // the next tick. Resumed is raised even when the state was not Suspended.
-            state.FocusState = FocusState.Inactive;
+            state.FocusState = FocusState.Idle;
         }
         return Stamp(state, now, EngineEvent.Resumed);
     }
@@ -254,9 +254,9 @@ public sealed class FocusStateMachine
     {
         var state = current.Clone();
         var events = new List<EngineEvent>();
-        // A hold does not stop a forced break. Breaking, Suspended, first-run and finished-break
+        // A hold does not stop a forced break. LockedBreak, Suspended, first-run and finished-break
         // states are left as they are.
-        if (state.FocusState is FocusState.Inactive or FocusState.Working or FocusState.WarningShown)
+        if (state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning)
         {
             StartBreak(state, settings, now, events);
         }
@@ -269,11 +269,11 @@ public sealed class FocusStateMachine
     {
         var state = current.Clone();
         var events = new List<EngineEvent>();
-        if (state.FocusState == FocusState.Breaking)
+        if (state.FocusState == FocusState.LockedBreak)
         {
             // A skipped break is then handled like a completed one: the next tick resets the
             // session.
-            state.FocusState = FocusState.BreakSkipped;
+            state.FocusState = FocusState.EmergencyUnlocked;
             events.Add(EngineEvent.EmergencyUnlocked);
         }
         state.LastHeartbeatAt = now;
@@ -285,7 +285,7 @@ public sealed class FocusStateMachine
     {
         // The pattern always matches; outside the work states the result is zero. E.g. a 3000 s
         // limit with 2820 s worked gives 180 s.
-        return state.FocusState is FocusState.Inactive or FocusState.Working or FocusState.WarningShown
+        return state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning
                && settings.WorkSessionLimitMinutes * HoldReleaseGraceSeconds - state.AccumulatedActiveSeconds is var seconds
             ? TimeSpan.FromSeconds(Math.Max(0, seconds))
             : TimeSpan.Zero;
@@ -294,7 +294,7 @@ public sealed class FocusStateMachine
     public static TimeSpan BreakRemaining(RuntimeState state, DateTimeOffset now)
     {
         // Zero once the end has passed, even before the next tick completes the break.
-        if (state.FocusState == FocusState.Breaking && state.BreakEndsAt is { } ends && ends > now)
+        if (state.FocusState == FocusState.LockedBreak && state.BreakEndsAt is { } ends && ends > now)
         {
             return ends - now;
         }
@@ -349,7 +349,7 @@ public sealed class FocusStateMachine
         }
         var warningSeconds = settings.WarningBeforeBreakMinutes * HoldReleaseGraceSeconds;
         var remaining = limitSeconds - state.AccumulatedActiveSeconds;
-        state.FocusState = remaining <= warningSeconds ? FocusState.WarningShown : FocusState.Working;
+        state.FocusState = remaining <= warningSeconds ? FocusState.PreBreakWarning : FocusState.Working;
         if (fresh)
         {
             events.Add(EngineEvent.WorkStarted);
@@ -360,7 +360,7 @@ public sealed class FocusStateMachine
     {
         // Clearing without a refund keeps the credit that reached the limit.
         state.UnconfirmedActiveSeconds = 0;
-        state.FocusState = FocusState.Breaking;
+        state.FocusState = FocusState.LockedBreak;
         state.BreakStartedAt = now;
         state.BreakEndsAt = now.AddMinutes(settings.BreakDurationMinutes);
         events.Add(EngineEvent.BreakStarted);

@@ -4,7 +4,7 @@ namespace DorteRia.Core.Storage;
 
 public interface IRuntimeStateStore
 {
-    RuntimeState Load();
+    RuntimeState? Load();
 
     void Save(RuntimeState state);
 }
