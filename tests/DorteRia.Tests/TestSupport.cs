@@ -42,3 +42,10 @@ public sealed class FakeActivity : IUserActivityService
     public TimeSpan GetIdleTime() => Idle;
     public bool IsSessionLocked() => Locked;
 }
+
+public sealed class FakeUpdateCheck : IUpdateCheckClient
+{
+    public VersionCheckResult Result { get; set; } = new(VersionCheckOutcome.NetworkError, null, null, null);
+
+    public Task<VersionCheckResult> FetchLatestAsync(CancellationToken ct = default) => Task.FromResult(Result);
+}

@@ -125,7 +125,7 @@ internal static class Watchdog
         }
     }
 
-    private static RuntimeState LoadState()
+    private static RuntimeState? LoadState()
     {
         // Prefer read-only so this process doesn't compete for write locks with
         // the app it is watching; fall back to read-write if that fails.

@@ -38,6 +38,7 @@ public partial class DashboardViewModel : ViewModelBase
 
     [ObservableProperty] private bool _isOnBreak;
     [ObservableProperty] private bool _canSuspend;
+    [ObservableProperty] private bool _canResume;
 
     // License / update banners
     [ObservableProperty] private bool _licenseBannerVisible;
@@ -86,6 +87,7 @@ public partial class DashboardViewModel : ViewModelBase
         IsOnBreak = state.FocusState == FocusState.LockedBreak;
         CanSuspend = settings.EnforcementMode == EnforcementMode.Notification
                      && state.FocusState != FocusState.Suspended;
+        CanResume = state.FocusState == FocusState.Suspended;
 
         TimeSpan until = FocusStateMachine.TimeUntilBreak(state, settings);
         int limitSeconds = settings.WorkSessionLimitMinutes * 60;
@@ -180,5 +182,13 @@ public partial class DashboardViewModel : ViewModelBase
         // Only Notification mode allows suspending, and never while already Suspended.
         if (CanSuspend)
             _engine.Suspend();
+    }
+
+    // Without this, enforcement paused from the dashboard could never be switched back on.
+    [RelayCommand]
+    private void Resume()
+    {
+        if (CanResume)
+            _engine.Resume();
     }
 }

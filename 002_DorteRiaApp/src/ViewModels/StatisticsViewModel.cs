@@ -205,7 +205,8 @@ public sealed class TimelineBar
     public required Thickness Offset { get; init; }
     public required double Width { get; init; }
     public IBrush Fill { get; init; } = Brushes.Transparent;
-    public required string Tooltip { get; init; }
+    /// <summary>Null for the hour ticks, which have nothing to say.</summary>
+    public string? Tooltip { get; init; }
 }
 
 /// <summary>One row of the break activity log.</summary>

@@ -7,7 +7,7 @@ namespace DorteRia.App.Views;
 /// Dashboard tab: the live status hero (mode + working/taking-a-break state), circular countdown,
 /// today's stat tiles, the Start-break-now / Pause-enforcement buttons, and the license and update banners.
 /// </summary>
-public class DashboardView : UserControl
+public partial class DashboardView : UserControl
 {
     public DashboardView() => InitializeComponent();
 

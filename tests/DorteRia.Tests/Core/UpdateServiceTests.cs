@@ -6,7 +6,7 @@ namespace DorteRia.Tests.Core;
 public sealed class UpdateServiceTests : IDisposable
 {
     private readonly TempDatabase _db = new();
-    private readonly FakeCheck _check = new();
+    private readonly FakeUpdateCheck _check = new();
 
     public void Dispose() => _db.Dispose();
 
@@ -59,12 +59,5 @@ public sealed class UpdateServiceTests : IDisposable
         Assert.Equal(new Version(1, 4, 2), AppVersion.Parse(" v1.4.2-beta+abc "));
         Assert.Null(AppVersion.Parse("5"));
         Assert.Null(AppVersion.Parse("latest"));
-    }
-
-    private sealed class FakeCheck : IUpdateCheckClient
-    {
-        public VersionCheckResult Result { get; set; } = new(VersionCheckOutcome.NetworkError, null, null, null);
-
-        public Task<VersionCheckResult> FetchLatestAsync(CancellationToken ct = default) => Task.FromResult(Result);
     }
 }
