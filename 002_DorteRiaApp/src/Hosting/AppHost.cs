@@ -60,7 +60,9 @@ public static class AppHost
         services.AddSingleton<Core.Services.IEmergencyUnlockService, Core.Services.EmergencyUnlockService>();
         services.AddSingleton<ILicenseActivationClient, LicenseActivationClient>();
         services.AddSingleton<ILicenseService, LicenseService>();
-        services.AddSingleton<IUpdateCheckClient, UpdateCheckClient>();
+        // UpdateCheckUrl comes from the environment or the command line (--UpdateCheckUrl=...).
+        services.AddSingleton<IUpdateCheckClient>(_ =>
+            new UpdateCheckClient(builder.Configuration["UpdateCheckUrl"] ?? UpdateCheckClient.VersionUrl));
         services.AddSingleton<IUpdateService, UpdateService>();
         services.AddSingleton<IBreakHoldSource, PauseAppHoldSource>();
         services.AddSingleton<Core.Services.BreakEngine>();

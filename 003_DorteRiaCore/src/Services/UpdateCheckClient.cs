@@ -19,11 +19,21 @@ public sealed class UpdateCheckClient : IUpdateCheckClient
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
+    private readonly string _url;
+
+    /// <summary>
+    /// The URL is a setting, so a check can be pointed at another version server.
+    /// </summary>
+    public UpdateCheckClient(string url = VersionUrl)
+    {
+        _url = url;
+    }
+
     public async Task<VersionCheckResult> FetchLatestAsync(CancellationToken ct = default)
     {
         try
         {
-            using var response = await Http.GetAsync(VersionUrl, ct);
+            using var response = await Http.GetAsync(_url, ct);
             // The body is decoded even on a non-success status. A body that is not JSON throws and
             // is mapped to ServerError by the last catch. A JSON null becomes an all-null
             // response.
