@@ -5,7 +5,7 @@ namespace DorteRia.App.Views;
 
 /// <summary>
 /// Dashboard tab: the live status hero (mode + working/taking-a-break state), circular countdown,
-/// today's stat tiles, the Start-break-now / Pause-enforcement buttons, and the license and update banners.
+/// today's stat tiles, the Start-break-now / Pause- and Resume-enforcement buttons, and the license and update banners.
 /// </summary>
 public partial class DashboardView : UserControl
 {
