@@ -156,7 +156,9 @@ public sealed class RunningAppsService : IRunningAppsService
         {
             using var process = Process.GetProcessById(pid);
             var path = ExecutablePath(pid);
-            var exeName = CustomizationValidator.NormalizeExeName(path ?? process.ProcessName);
+            // The same name that RunningExeNames gives, so that a picked app holds the break even
+            // when it runs through a link or an interpreter.
+            var exeName = CustomizationValidator.NormalizeExeName(process.ProcessName);
             return exeName.Length == 0 ? null : new WindowedApp(exeName, process.ProcessName, title, path);
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
