@@ -48,9 +48,9 @@ public sealed class OverlayManager : IOverlayController
 
     public void Show(RuntimeState state, BurnoutSettings settings)
     {
-        // Stops a running preview timer so its tick cannot close the real break's windows.
-        // BuildWindows below replaces the preview windows anyway.
-        EndPreview(closeWindows: false);
+        // Stops a running preview timer so its tick cannot close the real break's windows, and
+        // closes the preview windows, which a Notification-mode break would otherwise leave up.
+        EndPreview(closeWindows: true);
         CloseWarning();
         _viewModel.Begin(state, settings);
 
@@ -445,8 +445,15 @@ public sealed class OverlayManager : IOverlayController
     {
         if (_windows.Count > 0)
         {
-            // Posting runs the rebuild after the current change notification has returned.
-            Dispatcher.UIThread.Post(BuildWindows);
+            // Posting runs the rebuild after the current change notification has returned. The
+            // windows are counted again then, because a Hide in between has closed them for good.
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (_windows.Count > 0)
+                {
+                    BuildWindows();
+                }
+            });
         }
     }
 }

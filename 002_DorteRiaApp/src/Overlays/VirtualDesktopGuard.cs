@@ -52,15 +52,17 @@ internal sealed class VirtualDesktopGuard
                 continue;
             }
 
-            any = true;
             try
             {
-                // A non-zero HRESULT neither confirms nor rules out this handle, so the loop just
-                // moves on to the next one.
-                if (_manager.IsWindowOnCurrentVirtualDesktop(hwnd, out var onCurrent) == 0 && onCurrent != 0)
+                // A non-zero HRESULT neither confirms nor rules out this handle, so only a handle
+                // whose query succeeds counts as checked.
+                var status = _manager.IsWindowOnCurrentVirtualDesktop(hwnd, out var onCurrent);
+                if (status == 0 && onCurrent != 0)
                 {
                     return true;
                 }
+
+                any |= status == 0;
             }
             catch
             {
@@ -68,7 +70,8 @@ internal sealed class VirtualDesktopGuard
             }
         }
 
-        // Empty input, or only zero handles, means nothing was checked, so this fails open too.
+        // Empty input, or only zero handles or failed queries, means nothing was checked, so this
+        // fails open too.
         return !any;
     }
 }

@@ -157,7 +157,7 @@ public sealed class TrayController
         {
             try
             {
-                var stream = AssetLoader.Open(new Uri("avares://DorteRia.App/" + assetName));
+                using var stream = AssetLoader.Open(new Uri("avares://DorteRia.App/" + assetName));
                 return new WindowIcon(stream);
             }
             catch

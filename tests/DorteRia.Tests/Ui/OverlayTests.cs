@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using DorteRia.App.Hosting;
 using DorteRia.App.Overlays;
@@ -97,6 +98,27 @@ public sealed class OverlayTests
         Assert.False(overlay.IsActive);
         Assert.False(window.IsVisible);
         Assert.Equal(1, dashboard.TodayBreaks);
+    }
+
+    [AvaloniaFact]
+    public void AMonitorChangeJustBeforeTheBreakEnds_LeavesNoOverlayUp()
+    {
+        using var app = new AppGraph();
+        var overlay = app.NewOverlayManager();
+        var windows = Opened<OverlayWindow>();
+        app.Engine.ForceBreakNow();
+        overlay.Show(app.Engine.State, app.Engine.Settings);
+
+        // The break ends right at a layout change, before the rebuild that the change queues has
+        // run. The headless screens raise a change only through OnChanged, which Avalonia's
+        // compile-time API leaves out.
+        windows[0].Screens.Changed += (_, _) => overlay.Hide();
+        var screens = windows[0].PlatformImpl!.TryGetFeature<IScreenImpl>()!;
+        screens.GetType().GetMethod("OnChanged")!.Invoke(screens, null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.False(overlay.IsActive);
+        Assert.DoesNotContain(windows, w => w.IsVisible);
     }
 
     [AvaloniaFact]
