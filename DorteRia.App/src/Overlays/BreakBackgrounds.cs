@@ -61,7 +61,7 @@ public sealed class BreakBackgrounds : IDisposable
         var unused = _files.Except(_picked, StringComparer.OrdinalIgnoreCase).ToList();
         // For example, with 4 files, 3 picked and 2 missing, only 1 is unused, so both picks come
         // from all 4 files.
-        var pool = unused.Count >= missing ? (IReadOnlyList<string>)unused : _files;
+        var pool = unused.Count >= missing ? unused : _files;
         _picked.AddRange(BreakImagePicker.Pick(pool, missing, _random));
     }
 

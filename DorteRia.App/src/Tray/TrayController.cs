@@ -86,9 +86,8 @@ public sealed class TrayController
         };
         _icon.Clicked += (_, _) => _windows.ShowDashboard();
 
-        var icons = new TrayIcons { _icon };
         // The null-forgiving operator means this throws if no Application has been created yet.
-        TrayIcon.SetIcons(Application.Current!, icons);
+        TrayIcon.SetIcons(Application.Current!, new TrayIcons { _icon });
 
         // Subscriptions come last, after the menu items exist.
         _vm.PropertyChanged += OnViewModelChanged;
@@ -111,8 +110,7 @@ public sealed class TrayController
     {
         try
         {
-            var url = _updates.DownloadUrl ?? "https://downloads.example/download";
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_updates.DownloadUrl ?? "https://downloads.example/download") { UseShellExecute = true });
         }
         catch
         {

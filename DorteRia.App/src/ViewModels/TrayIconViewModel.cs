@@ -40,8 +40,7 @@ public partial class TrayIconViewModel : ViewModelBase
         }
         else if (state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning)
         {
-            var until = FocusStateMachine.TimeUntilBreak(state, settings);
-            TimeUntilBreakLabel = "Break in " + Display.Duration(until);
+            TimeUntilBreakLabel = "Break in " + Display.Duration(FocusStateMachine.TimeUntilBreak(state, settings));
         }
         else
         {

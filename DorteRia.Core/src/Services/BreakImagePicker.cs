@@ -32,11 +32,9 @@ public static class BreakImagePicker
         {
             // The folder can vanish between the check and the enumeration; the catch below covers
             // that.
-            IReadOnlyList<string> candidates = !Directory.Exists(folder)
+            return !Directory.Exists(folder)
                 ? []
                 : Filter(Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly));
-
-            return candidates;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException)
         {
