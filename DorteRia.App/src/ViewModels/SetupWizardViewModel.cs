@@ -129,7 +129,7 @@ public partial class SetupWizardViewModel : ViewModelBase
 
     public bool IsProtectionStep => Step == 1;
 
-    public bool IsReadyStep => Step == 2;
+    public bool IsReadyStep => Step == LastStep;
 
     public bool CanGoBack => Step > 0;
 
