@@ -44,7 +44,7 @@ internal sealed class VirtualDesktopGuard
             return true;
         }
 
-        var any = false;
+        var anyChecked = false;
         foreach (var hwnd in windowHandles)
         {
             if (hwnd == IntPtr.Zero)
@@ -62,7 +62,7 @@ internal sealed class VirtualDesktopGuard
                     return true;
                 }
 
-                any |= status == 0;
+                anyChecked |= status == 0;
             }
             catch
             {
@@ -72,6 +72,6 @@ internal sealed class VirtualDesktopGuard
 
         // Empty input, or only zero handles or failed queries, means nothing was checked, so this
         // fails open too.
-        return !any;
+        return !anyChecked;
     }
 }

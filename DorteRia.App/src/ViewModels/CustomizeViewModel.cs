@@ -92,7 +92,7 @@ public partial class CustomizeViewModel : ViewModelBase
         PauseApps.CollectionChanged += (_, _) => HasPauseApps = PauseApps.Count > 0;
     }
 
-    /// <summary>The main window, for the file picker's owner — same pattern as <see cref="BackupViewModel"/>.</summary>
+    /// <summary>The main window, for the file picker's owner.</summary>
     public Func<TopLevel?>? TopLevelProvider { get; set; }
 
     public void Load()

@@ -198,8 +198,8 @@ public partial class StatisticsViewModel : ViewModelBase
     }
 }
 
-/// <summary>One day column of the break timeline: where the break block
-/// sits and how long/what it is, pre-rendered for a binding-free layout.</summary>
+/// <summary>One mark on a day's timeline track: an hour tick, an activity bar or an emergency
+/// unlock, placed by its offset and width in minutes.</summary>
 public sealed class TimelineBar
 {
     public required Thickness Offset { get; init; }

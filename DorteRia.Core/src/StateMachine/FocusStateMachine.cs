@@ -27,7 +27,7 @@ public sealed class FocusStateMachine
 
     /// <summary>
     /// Seconds kept back from the work session limit while a hold is
-    /// active; also used as the number of seconds per configured minute.
+    /// active.
     /// </summary>
     public const int HoldReleaseGraceSeconds = 60;
 
@@ -63,8 +63,8 @@ public sealed class FocusStateMachine
         // s threshold; that credit stays unconfirmed until input returns.
         var workingInput = inputs.IdleTime.TotalSeconds < settings.IdleThresholdSeconds && !inputs.IsSessionLocked;
         // Minutes to seconds: a 50 minute limit gives 3000 s.
-        var limitSeconds = settings.WorkSessionLimitMinutes * HoldReleaseGraceSeconds;
-        var warningSeconds = settings.WarningBeforeBreakMinutes * HoldReleaseGraceSeconds;
+        var limitSeconds = settings.WorkSessionLimitMinutes * 60;
+        var warningSeconds = settings.WarningBeforeBreakMinutes * 60;
         var held = inputs.HeldBy is not null;
 
         // Today's counters reset before this tick's credit, so a tick across midnight books into
@@ -286,7 +286,7 @@ public sealed class FocusStateMachine
         // The pattern always matches; outside the work states the result is zero. E.g. a 3000 s
         // limit with 2820 s worked gives 180 s.
         return state.FocusState is FocusState.Idle or FocusState.Working or FocusState.PreBreakWarning
-               && settings.WorkSessionLimitMinutes * HoldReleaseGraceSeconds - state.AccumulatedActiveSeconds is var seconds
+               && settings.WorkSessionLimitMinutes * 60 - state.AccumulatedActiveSeconds is var seconds
             ? TimeSpan.FromSeconds(Math.Max(0, seconds))
             : TimeSpan.Zero;
     }
@@ -334,7 +334,7 @@ public sealed class FocusStateMachine
         // decayed.
         var fresh = state.WorkSessionStartedAt is null;
         state.WorkSessionStartedAt ??= now;
-        var limitSeconds = settings.WorkSessionLimitMinutes * HoldReleaseGraceSeconds;
+        var limitSeconds = settings.WorkSessionLimitMinutes * 60;
         if (held)
         {
             // A held session is only clamped here, never sent to a break.
@@ -347,7 +347,7 @@ public sealed class FocusStateMachine
             StartBreak(state, settings, now, events);
             return;
         }
-        var warningSeconds = settings.WarningBeforeBreakMinutes * HoldReleaseGraceSeconds;
+        var warningSeconds = settings.WarningBeforeBreakMinutes * 60;
         var remaining = limitSeconds - state.AccumulatedActiveSeconds;
         state.FocusState = remaining <= warningSeconds ? FocusState.PreBreakWarning : FocusState.Working;
         if (fresh)
